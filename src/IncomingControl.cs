@@ -190,23 +190,20 @@ namespace Porifera
                     AddSavedFeed();
                 } 
             }
-            else
-            {
-                savedFeed.SetData(saved);
-            }
+            savedFeed?.SetData(saved);
         }
 
         private void UpdateFeed(bool incoming, string feedId)
         {
             if (!incoming) return;
             // Refresh the item tab
-            var incomingFeed = ServiceManager.Current.PersistenceService.GetIncomingFeeds().FirstOrDefault(f => f.Url == feedId);
             var filters = ServiceManager.Current.PersistenceService.GetFilters();
-            if (incomingFeed != null)
+            // A filter for All changes every feed's tab.
+            foreach (var incomingFeed in ServiceManager.Current.PersistenceService.GetIncomingFeeds().Where(f => f.Url == feedId || feedId == IncomingFeed.AllFeedsLabel))
             {
                 foreach (var child in itemsControlContainer.GetChildren())
                 {
-                    if (child is not ItemsControl itemsControl || itemsControl.FeedUrl != feedId) continue;
+                    if (child is not ItemsControl itemsControl || itemsControl.FeedUrl != incomingFeed.Url) continue;
                     // Filtering restarts from the unfiltered items so that filters don't stack on
                     // output that was already filtered.
                     incomingFeed.ResetFilters();

@@ -105,6 +105,7 @@ namespace Porifera
                         continue;
                     }
                     itemControl.Data = item;
+                    ServiceManager.Current.PersistenceService.CheckEachItem(new[] { itemControl });
                     itemContainer.AddChild(itemControl);
                 }
                 catch (Exception ex)

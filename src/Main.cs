@@ -1,11 +1,9 @@
 using Godot;
 using System.Threading;
 using Porifera;
-using Porifera.Contracts.Exceptions;
 using Porifera.Services;
 using File = System.IO.File;
 using Porifera.Filters;
-using Porifera.Properties;
 using FileAccess = Godot.FileAccess;
 
 namespace Porifera

@@ -15,7 +15,7 @@ public class AuthenticationService
 {
     public delegate void Notify();
 
-    public const string ServerPath = "https://feeds-server.example/";
+    public static readonly string ServerPath = Environment.GetEnvironmentVariable("FEEDS_SERVER") ?? "https://feeds-server.example/";
     public static string ApiPath => ServerPath + "api/";
     public static string FeedBaseUri => ApiPath + "feed/";
     /// <summary>

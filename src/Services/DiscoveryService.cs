@@ -36,7 +36,7 @@ public class DiscoveryService
         }
 
         // A URL that already parses as a feed is returned alone, and no page HTML is fetched.
-        if (FeedParser.IsValidFeed(url) != FeedTypes.NotFeed)
+        if (FeedParser.IsValidFeed(url) != FeedType.None)
         {
             return new()
             {
@@ -141,7 +141,7 @@ public class DiscoveryService
         if (url.Contains("reddit"))
         {
             var redditUrl = url + (url.EndsWith("/") ? "" : "/") + ".rss";
-            if (FeedParser.IsValidFeed(redditUrl) != FeedTypes.NotFeed)
+            if (FeedParser.IsValidFeed(redditUrl) != FeedType.None)
             {
                 return new()
                 {
