@@ -50,6 +50,8 @@ public sealed class App : IDisposable
 		Tree = new SceneTree();
 		Main = GD.Load<PackedScene>("res://Main.tscn").Instantiate<Main>();
 		Tree.Root.AddChild(Main);
+		// The engine runs frames from the start: the first notice comes two frames after the views.
+		Until(() => Main.NotificationContainer.GetNode("%LastNotification").GetChildCount() > 0, Tree.Process);
 	}
 
 	public void Dispose()
@@ -121,8 +123,8 @@ public sealed class FeedHost
 				var context = await listener.GetContextAsync();
 				var found = pages.TryGetValue(context.Request.Url!.AbsolutePath, out var body);
 				context.Response.StatusCode = found ? 200 : 404;
-				await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body ?? ""));
-				context.Response.Close();
+				context.Response.KeepAlive = false;
+				context.Response.Close(Encoding.UTF8.GetBytes(body ?? ""), false);
 			}
 		});
 	}

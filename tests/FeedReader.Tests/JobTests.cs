@@ -44,11 +44,15 @@ public class JobTests
 
 	private static string Title(ItemControl row) => row.GetNode<RichTextLabel>("%Title").Text;
 
+	/// <summary>
+	/// The discovery thread clears the box once the tabs are made.
+	/// </summary>
 	private ItemsControl Subscribe(string url, string typed = null)
 	{
-		Incoming.GetNode<TextEdit>("HBoxContainer/TextEdit").Text = typed ?? url;
+		var input = Incoming.GetNode<TextEdit>("HBoxContainer/TextEdit");
+		input.Text = typed ?? url;
 		Incoming.OnAddFeedPressed();
-		Until(() => Tab(url) != null && Rows(Tab(url)).Any());
+		Until(() => input.Text == "" && Tab(url) != null);
 		return Tab(url);
 	}
 
@@ -197,8 +201,7 @@ public class JobTests
 		var entered = App.Feeds.Serve("/entered.xml", App.Rss("Entered feed", "Entered item"));
 		input.Text = entered + "\nrest of the line";
 		Incoming.OnAddFeedKeyPressed();
-		Until(() => Tab(entered) != null);
-		Assert.Equal("", input.Text);
+		Until(() => Tab(entered) != null && input.Text == "");
 
 		input.Text = App.Feeds.Serve("/plain.html", "<html><body>No feed links here</body></html>");
 		Incoming.OnAddFeedPressed();
@@ -345,6 +348,7 @@ public class JobTests
 		Persistence.RemoveOutGoingFeed(other.FeedId);
 		App.Call(View<OutgoingControl>("outgoingControl"), "OnLoggedIn");
 		Until(() => Persistence.GetOutgoingFeed(other.FeedId.ToString()) != null);
+		EditTab(other.FeedId);
 	}
 
 	[Fact]
