@@ -44,17 +44,23 @@ namespace Porifera
             ServiceManager.Current.PersistenceService.RemoveOutGoingFeed(id);
             foreach (var tab in feedsContainer.GetChildren().OfType<EditOutgoingControl>().Where(c => c.Feed?.FeedId == id))
             {
+                // Fields set back from the feed leave no edit for _ExitTree to save, which would add the feed again.
+                tab.Feed = tab.Feed;
                 tab.QueueFree();
             }
         }
 
         /// <summary>
-        /// After sign-in the server's list replaces the local one.
+        /// After sign-in the server's feeds that are not held here are added; those held here stay,
+        /// since the local copy is the one that is pushed.
         /// </summary>
         private void OnLoggedIn()
         {
-            ServiceManager.Current.ApiService.GetMyFeeds()
-                .ContinueWith(t => ServiceManager.Current.PersistenceService.SynchroniseOutgoing(t.Result));
+            ServiceManager.Current.ApiService.GetMyFeeds().ContinueWith(t =>
+            {
+                var held = ServiceManager.Current.PersistenceService.GetOutgoingFeeds().ToList();
+                ServiceManager.Current.PersistenceService.SynchroniseOutgoing(held.Concat(t.Result.Where(f => held.All(h => h.FeedId != f.FeedId))));
+            });
         }
 
         private void RefreshFeedListHandler(bool incoming)

@@ -339,16 +339,28 @@ public class JobTests
 		Assert.Equal(app.Server + "api/feed/" + feed.FeedId, DisplayServer.ClipboardGet());
 		Assert.Contains("OS.ShellOpen: " + feed.Url, Printed(tab.OnBrowserButtonPressed));
 
-		tab.OnDeleteButtonPressed();
-		Confirm();
-		Until(() => !GodotObject.IsInstanceValid(tab) && !ServerFeeds().Contains(feed.FeedId.ToString()));
-		Assert.Null(Persistence.GetOutgoingFeed(feed.FeedId.ToString()));
-
-		// After sign-in the server's list is taken.
+		// After sign-in the feeds only the server holds are added; those held here keep their local changes.
 		Persistence.RemoveOutGoingFeed(other.FeedId);
+		var local = new OutgoingFeed(Guid.NewGuid(), app.Server + "api/feed/local", "Not yet sent", "Local description", TimeSpan.FromDays(2));
+		Persistence.AddOutgoingFeed(local);
 		App.Call(View<OutgoingControl>("outgoingControl"), "OnLoggedIn");
 		Until(() => Persistence.GetOutgoingFeed(other.FeedId.ToString()) != null);
 		EditTab(other.FeedId);
+		Assert.Same(local, Persistence.GetOutgoingFeed(local.FeedId.ToString()));
+		Assert.Equal("Edited description", Persistence.GetOutgoingFeed(feed.FeedId.ToString()).Description);
+
+		// A feed deleted with an unsubmitted edit stays deleted.
+		tab = EditTab(feed.FeedId);
+		tabs.CurrentTab = tabs.GetChildren().IndexOf(tab);
+		App.Get<LineEdit>(tab, "titleBox").Text = "Not submitted";
+		tab.OnDeleteButtonPressed();
+		Confirm();
+		Until(() => !GodotObject.IsInstanceValid(tab));
+		for (var frame = 0; frame < 10; frame++) app.Tree.Process();
+		Assert.Null(Persistence.GetOutgoingFeed(feed.FeedId.ToString()));
+		Assert.DoesNotContain(tabs.GetChildren().OfType<EditOutgoingControl>(), t => GodotObject.IsInstanceValid(t) && t.Feed.FeedId == feed.FeedId);
+		Until(() => !ServerFeeds().Contains(feed.FeedId.ToString()));
+		Persistence.RemoveOutGoingFeed(local.FeedId);
 	}
 
 	[Fact]
