@@ -93,6 +93,7 @@ namespace Porifera
 
 			ServiceManager.Current.ApiService.UpdateFeed(feed).ContinueWith(t =>
 			{
+				if (t.IsFaulted) ServiceManager.Current.UserNotificationService.Notify($"Failed to send published feed {feed.Title} to the server", UserNotificationService.NotificationType.Error);
 			});
 
 			// Persist local cache too

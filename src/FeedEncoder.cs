@@ -19,18 +19,18 @@ namespace Porifera
 			XElement feed = new XElement(atom + "feed",
 				new XAttribute("xmlns", "http://www.w3.org/2005/Atom"),
 				new XAttribute(XNamespace.Xmlns + "webfeeds", "http://webfeeds.org/rss/1.0"),
-				new XElement("title", outgoingFeed.Title ?? ""),
-				new XElement("link", outgoingFeed.Url ?? ""),
-				new XElement("updated", outgoingFeed.Updated.ToString("o")),
-				new XElement("id", outgoingFeed.FeedId.ToString() ?? ""),
-				new XElement("author", new XElement("name", outgoingFeed.AuthorName ?? "anonymous")),
-				outgoingFeed.Items.Select(i => new XElement("entry",
-					new XElement("title", i.Title ?? "Untitled"),
-					new XElement("link", new XAttribute("href", i.Link ?? "")),
-					new XElement("published", i.PublishDate.ToString("o")),
-					new XElement("updated", i.RepublishDate.ToString("o")),
-					new XElement("id", i.Link ?? ""),
-					new XElement("content", new XAttribute("type", "html"), i.Content ?? "")
+				new XElement(atom + "title", outgoingFeed.Title ?? ""),
+				new XElement(atom + "link", new XAttribute("href", outgoingFeed.Url ?? "")),
+				new XElement(atom + "updated", outgoingFeed.Updated.ToString("o")),
+				new XElement(atom + "id", outgoingFeed.FeedId.ToString() ?? ""),
+				new XElement(atom + "author", new XElement(atom + "name", outgoingFeed.AuthorName ?? "anonymous")),
+				outgoingFeed.Items.Select(i => new XElement(atom + "entry",
+					new XElement(atom + "title", i.Title ?? "Untitled"),
+					new XElement(atom + "link", new XAttribute("href", i.Link ?? "")),
+					new XElement(atom + "published", i.PublishDate.ToString("o")),
+					new XElement(atom + "updated", i.RepublishDate.ToString("o")),
+					new XElement(atom + "id", i.Link ?? ""),
+					new XElement(atom + "content", new XAttribute("type", "html"), i.Content ?? "")
 				))
 			);
 

@@ -62,7 +62,7 @@ namespace Porifera
             // progress notification instead of adding a new one.
             addingFeedsNotificationId = ServiceManager.Current.UserNotificationService.Notify("Attempting to find feeds", UserNotificationService.NotificationType.Progress);
             ServiceManager.Current.DiscoveryService.GetAllFeeds(newFeedInput.Text)
-                .ContinueWith(t => { OnNewFeedsFound(t.Result); } );
+                .ContinueWith(t => Dispatcher.SynchronizationContext.Post(_ => OnNewFeedsFound(t.Result), null));
         }
 
         public void OnAddFeedKeyPressed()
@@ -73,7 +73,7 @@ namespace Porifera
             var text = newFeedInput.Text.Substring(0, newFeedInput.Text.IndexOf("\n", StringComparison.InvariantCulture));
             newFeedInput.Text = text;
             ServiceManager.Current.DiscoveryService.GetAllFeeds(text)
-                .ContinueWith(t => { OnNewFeedsFound(t.Result); } );
+                .ContinueWith(t => Dispatcher.SynchronizationContext.Post(_ => OnNewFeedsFound(t.Result), null));
         }
 
         private void AddSavedFeed()
@@ -154,6 +154,7 @@ namespace Porifera
             // Add new feeds that aren't already in our list of feed tabs
             foreach (var feed in feedList)
             {
+                feed.ResetFilters();
                 foreach (var filter in filters)
                 {
                     feed.ApplyFilter(filter);

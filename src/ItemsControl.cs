@@ -37,6 +37,12 @@ namespace Porifera
             ServiceManager.Current.PersistenceService.ViewSettingsChanged += UpdateAllItems;
         }
 
+        public override void _ExitTree()
+        {
+            base._ExitTree();
+            ServiceManager.Current.PersistenceService.ViewSettingsChanged -= UpdateAllItems;
+        }
+
 
         /// <summary>
         /// Setting this needs _Ready to have run, since unsubButton is null before it. Setting it
@@ -151,8 +157,7 @@ namespace Porifera
             // The shared timestamp width is reset before the validity check, so it happens even if
             // this panel is gone.
             ItemControl.TimeStampWidth = 0;
-            // The handler is subscribed in _Ready and never removed, so it can fire after the
-            // container has been freed.
+            // The handler is removed in _ExitTree, before the container is freed.
             if (IsInstanceValid(itemContainer) == false)
                 return;
             foreach (Node child in itemContainer.GetChildren())

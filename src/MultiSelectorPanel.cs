@@ -46,6 +46,8 @@ namespace Porifera
             base._Ready();
 
             isReady = true;
+            // Options assigned before the panel entered the tree are shown now.
+            if (options != null) { SetupChildren(); }
         }
 
         private void SetupChildren()

@@ -79,7 +79,7 @@ public partial class NotificationContainer : VBoxContainer
         // Only the first child is checked because AddNotification leaves at most one child here.
         if (lastNotification.GetChildren().FirstOrDefault() is NotificationItem notification && notification.Id == id)
         {
-            lastNotification.AddChild(notification);
+            lastNotification.RemoveChild(notification);
             notification.QueueFree();
         }
         

@@ -72,7 +72,7 @@ namespace Porifera.Filters
 
                 if (!IgnoreContent)
                 {
-                    match |= regex.IsMatch(itemData.Content);
+                    match |= regex.IsMatch(itemData.Content ?? "");
                 }
             }
             else

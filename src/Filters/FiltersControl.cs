@@ -39,6 +39,7 @@ namespace Porifera.Filters
 					|| filters.Contains(fc.Filter))
 					continue;
 				filtersContainer.RemoveChild(fc);
+				fc.QueueFree();
 			}
 
 			foreach (var filter in filters)

@@ -81,12 +81,12 @@ public class AuthenticationService
     /// </summary>
     public async Task SignIn()
     {
-        // Ignores repeat calls within 30 seconds of a previous start. No line shown here assigns
-        // startedSignIn, so this guard never triggers.
+        // Ignores repeat calls within 30 seconds of a previous start; Retry clears it.
         if(startedSignIn != default && startedSignIn + TimeSpan.FromSeconds(30) > DateTime.Now)
         {
             return;
         }
+        startedSignIn = DateTime.Now;
         SetStatusNotification("Waiting for user sign in at https://feeds-server.example/", UserNotificationService.NotificationType.Progress);
         
         // Stops any earlier listener first, because two listeners cannot register the same prefix.
@@ -156,7 +156,7 @@ public class AuthenticationService
 
             if (Result.IsError)
             {
-                GD.Print("\n\nError:\n{0}", Result.Error);
+                GD.Print("\n\nError:\n", Result.Error);
             }
             else
             {
@@ -221,6 +221,7 @@ public class AuthenticationService
             type == UserNotificationService.NotificationType.Progress ? () =>
             {
                 http?.Stop();
+                startedSignIn = default;
                 Task.Delay(500).ContinueWith(_ => SignIn());
             } : null
         );

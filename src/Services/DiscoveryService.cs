@@ -20,6 +20,11 @@ public class DiscoveryService
             "User-Agent: Porifera (Godot)",
             "Accept: */*"
         };
+        foreach (var header in headers)
+        {
+            var parts = header.Split(':', 2);
+            http.DefaultRequestHeaders.TryAddWithoutValidation(parts[0], parts[1].Trim());
+        }
     }
 
     /// <summary>
@@ -117,8 +122,9 @@ public class DiscoveryService
         foreach (Match match in rssMatches)
         {
             MatchCollection hrefMatches = hrefRegex.Matches(match.Value);
-            // Only the first href in each link tag is used. The group loop runs once, since this
-            // regex has no capture groups.
+            // Only the first href in each link tag is used, and a tag without a double-quoted href
+            // is skipped. The group loop runs once, since this regex has no capture groups.
+            if (hrefMatches.Count == 0) continue;
             foreach (Group group in hrefMatches[0].Groups)
             {
                 urlsFound.Add(GetUrlFromHref(url, group.Value));
@@ -128,6 +134,7 @@ public class DiscoveryService
         foreach (Match match in atomMatches)
         {
             MatchCollection hrefMatches = hrefRegex.Matches(match.Value);
+            if (hrefMatches.Count == 0) continue;
             foreach (Group group in hrefMatches[0].Groups)
             {
                 urlsFound.Add(GetUrlFromHref(url, group.Value));
@@ -159,13 +166,15 @@ public class DiscoveryService
         foreach (Match match in matches)
         {
             var ret = match.Groups[1].Value;
+            // A root-relative href is joined to the site, any other relative one to the page's
+            // directory.
             if (ret.StartsWith("/"))
             {
-                ret = baseUrl + ret;
+                ret = new Uri(new Uri(baseUrl), ret).AbsoluteUri;
             }
             if (!ret.StartsWith("http"))
             {
-                ret = baseUrl + (baseUrl.EndsWith("/") ? "" : "/") + ret;
+                ret = new Uri(new Uri(baseUrl), ret).AbsoluteUri;
             }
             return ret;
         }

@@ -97,7 +97,7 @@ public class PersistenceService
             return new PersistenceService();
         }
 
-        var file = Godot.FileAccess.Open(persistentDataPath, Godot.FileAccess.ModeFlags.Read);
+        using var file = Godot.FileAccess.Open(persistentDataPath, Godot.FileAccess.ModeFlags.Read);
         string data = file.GetAsText();
         List<string> errors = new();
         JsonSerializerSettings settings = new()
@@ -138,11 +138,12 @@ public class PersistenceService
         // longer in any feed are forgotten on save.
         if (cullMissingItems)
         {
+            // Both locks, taken in the order CheckEachItem takes them; the copy keeps the two sets
+            // apart, so each stays under its own lock.
+            lock (existingItemsLock)
             lock (readItemsLock)
             {
-                // Assigns the same set object, so later additions to stillExistingItems also land
-                // in readItems.
-                readItems = stillExistingItems;
+                readItems = new HashSet<string>(stillExistingItems);
             }
         }
 
@@ -241,8 +242,7 @@ public class PersistenceService
             foreach (var control in items)
             {
                 var hash = control.Data.GetDeterministicHash();
-                // readItems is read under the existing-items lock only, not the read-items lock.
-                control.WasRead = readItems.Contains(hash);
+                lock (readItemsLock) control.WasRead = readItems.Contains(hash);
                 if (control.WasRead)
                 {
                     stillExistingItems.Add(hash);
@@ -320,8 +320,7 @@ public class PersistenceService
     {
         var hash = data.GetDeterministicHash();
         
-        // An unknown feed id stops the loop, so options after it are not applied even if earlier
-        // ones were.
+        // An unknown feed id is skipped; the options for the other feeds are still applied.
         foreach (var option in options)
         {
             bool changed = false;
@@ -329,7 +328,7 @@ public class PersistenceService
             if (feed == null)
             {
                 GD.Print("Failed to update feed, no feed found with name " + option.Key);
-                return;
+                continue;
             }
             var item = feed.Items.FirstOrDefault(i => i.GetDeterministicHash() == hash);
             if (item != null && !option.Value)

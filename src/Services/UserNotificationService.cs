@@ -129,6 +129,7 @@ namespace Porifera.Services
             acceptDialog = ServiceManager.Current.SceneRoot.AcceptDialog;
             // Both dialogs share this handler, which is why a single pending OK action is kept.
             acceptDialog.Confirmed += OnOkClicked;
+            acceptDialog.Cancelled += OnCancelClicked;
             confirmationDialog.Confirmed += OnOkClicked;
             confirmationDialog.Cancelled += OnCancelClicked;
             notificationContainer = ServiceManager.Current.SceneRoot.NotificationContainer;
@@ -137,20 +138,22 @@ namespace Porifera.Services
 
         private void OnOkClicked()
         {
-            lastOkAction?.Invoke();
-            // Cleared after invoking so a stale callback cannot fire on the next dialog, and the
-            // showing flag is freed for the next request.
+            var action = lastOkAction;
+            // Cleared before invoking so a stale callback cannot fire on the next dialog, and the
+            // showing flag is freed for a dialog that the callback opens.
             lastOkAction = null;
             lastCancelAction = null;
             isDialogShowing = false;
+            action?.Invoke();
         }
 
         private void OnCancelClicked()
         {
-            lastCancelAction?.Invoke();
+            var action = lastCancelAction;
             lastOkAction = null;
             lastCancelAction = null;
             isDialogShowing = false;
+            action?.Invoke();
         }
     }
 }

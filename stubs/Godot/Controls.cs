@@ -173,9 +173,13 @@ public class PopupPanel : Popup
 {
 }
 
+/// <summary>
+/// Cancelled is emitted by the close button and Escape, and by a ConfirmationDialog's Cancel.
+/// </summary>
 public class AcceptDialog : Window
 {
 	public event Action Confirmed;
+	public event Action Cancelled;
 
 	public string DialogText { get; set; } = "";
 	public string OkButtonText { get; set; } = "OK";
@@ -183,8 +187,6 @@ public class AcceptDialog : Window
 
 public class ConfirmationDialog : AcceptDialog
 {
-	public event Action Cancelled;
-
 	public string CancelButtonText { get; set; } = "Cancel";
 }
 

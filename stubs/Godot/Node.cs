@@ -172,10 +172,12 @@ public class SceneTree : GodotObject
 	}
 
 	/// <summary>
-	/// One frame: process_frame is emitted, then what was queued is freed.
+	/// One frame: what was posted to the main thread runs, process_frame is emitted, then what was
+	/// queued is freed.
 	/// </summary>
 	public void Process()
 	{
+		Dispatcher.SynchronizationContext.ExecutePendingContinuations();
 		EmitSignal("process_frame");
 		Node[] queued;
 		lock (freeQueue)
@@ -195,4 +197,35 @@ public class SceneTree : GodotObject
 public static class Engine
 {
 	public static SceneTree GetMainLoop() => SceneTree.Current;
+}
+
+public static class Dispatcher
+{
+	public static GodotSynchronizationContext SynchronizationContext { get; } = new();
+}
+
+/// <summary>
+/// The main thread's context: what is posted runs in the next frame, on the thread that runs the
+/// frames; an exception is printed, as the engine prints it.
+/// </summary>
+public sealed class GodotSynchronizationContext : SynchronizationContext
+{
+	private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Callback, object State)> queue = new();
+
+	public override void Post(SendOrPostCallback d, object state) => queue.Enqueue((d, state));
+
+	internal void ExecutePendingContinuations()
+	{
+		while (queue.TryDequeue(out var work))
+		{
+			try
+			{
+				work.Callback(work.State);
+			}
+			catch (Exception e)
+			{
+				Console.Error.WriteLine("ERROR: " + e);
+			}
+		}
+	}
 }

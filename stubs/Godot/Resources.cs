@@ -70,7 +70,10 @@ public static class ProjectSettings
 	}
 }
 
-public class FileAccess
+/// <summary>
+/// Reads the whole file at each call, so no handle is held open and Dispose has nothing to close.
+/// </summary>
+public class FileAccess : IDisposable
 {
 	public enum ModeFlags
 	{
@@ -90,6 +93,10 @@ public class FileAccess
 	public static FileAccess Open(string path, ModeFlags flags) => new(ProjectSettings.GlobalizePath(path));
 
 	public string GetAsText() => File.ReadAllText(path);
+
+	public void Dispose()
+	{
+	}
 }
 
 public static class OS

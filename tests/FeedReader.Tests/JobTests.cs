@@ -64,12 +64,15 @@ public class JobTests
 		dialog.EmitSignal("confirmed");
 	}
 
-	private string Accept()
+	/// <summary>
+	/// OK, or "cancelled" for the dialog's close button and Escape.
+	/// </summary>
+	private string Accept(string signal = "confirmed")
 	{
 		var dialog = app.Main.AcceptDialog;
 		Until(() => dialog.Visible);
 		dialog.Hide();
-		dialog.EmitSignal("confirmed");
+		dialog.EmitSignal(signal);
 		return dialog.DialogText;
 	}
 
@@ -191,7 +194,13 @@ public class JobTests
 	public void Job03_SubscribeFindsTheFeedOfAnAddressAPageOrARedditPath()
 	{
 		var own = App.Feeds.Serve("/own.xml", App.Rss("Own feed", "Own item"));
+		// The tabs are made on the thread that runs the frames.
+		var threads = new List<int>();
+		PersistenceService.OnFeedListChanged recorded = _ => threads.Add(Environment.CurrentManagedThreadId);
+		Persistence.FeedListChanged += recorded;
 		Assert.Contains("Own item", Titles(Subscribe(own)));
+		Persistence.FeedListChanged -= recorded;
+		Assert.Equal(new[] { Environment.CurrentManagedThreadId }, threads);
 		Assert.Contains("Alternate item", Titles(Subscribe(App.Feeds.Url + "alt.xml", App.Feeds.Url.Replace("http://", "").TrimEnd('/'))));
 		App.Feeds.Serve("/reddit/r/news", "<html><body>No feed links here</body></html>");
 		var reddit = App.Feeds.Serve("/reddit/r/news/.rss", App.Rss("News", "Reddit item"));
@@ -507,6 +516,13 @@ public class JobTests
 		App.Call(newest, "OnNotificationButtonPressed");
 		Assert.True(retried);
 		Assert.Contains(app.Main.NotificationContainer.GetNode("%HistoryList").GetChildren(), n => ((NotificationItem)n).Text == "Older notice");
+
+		// A dialog that an OK opens is shown, and one closed without OK leaves the next free to show.
+		service.ShowConfirmDialog("First question", () => service.ShowAcceptDialog("Follow-up"));
+		Confirm();
+		Assert.Equal("Follow-up", Accept("cancelled"));
+		service.ShowAcceptDialog("Next");
+		Assert.Equal("Next", Accept());
 
 		var popup = app.Main.NotificationContainer.GetNode<Popup>("%HistoryPopup");
 		popup.Hide();

@@ -41,7 +41,10 @@ public class RuleTests
 		var item = new ItemData { Title = "Shared", Link = "http://feeds.test/shared", Content = "<p>Body</p>", PublishDate = new DateTime(2024, 1, 2, 3, 4, 5) };
 		feed.AddItem(item);
 		var document = XDocument.Parse(FeedEncoder.Encode(feed));
-		Assert.Equal("Out", document.Root!.LocalElement("title")!.Value);
+		XNamespace atom = "http://www.w3.org/2005/Atom";
+		Assert.Equal("Out", document.Root!.Element(atom + "title")!.Value);
+		Assert.Equal("http://feeds.test/out", (string)document.Root.Element(atom + "link")!.Attribute("href"));
+		Assert.Single(document.Root.Elements(atom + "entry"));
 		var read = Assert.Single(new FeedParser().ParseAtom(document));
 		Assert.Equal((item.Title, item.Link, item.Content, item.PublishDate, item.RepublishDate), (read.Title, read.Link, read.Content, read.PublishDate, read.RepublishDate));
 	}
@@ -58,10 +61,11 @@ public class RuleTests
 	}
 
 	[Fact]
-	public void DiscoveryJoinsRelativeHrefsToTheSiteAndKeepsAbsoluteOnes()
+	public void DiscoveryResolvesHrefsAgainstThePageKeepsAbsoluteOnesAndSkipsTagsWithoutOne()
 	{
+		var page = App.Feeds.Serve("/blog/index.html", File.ReadAllText(Path.Combine(App.Repo, "tests", "data", "page.html")));
 		var site = App.Feeds.Url.TrimEnd('/');
-		Assert.Equal(new[] { site + "/alt.xml", "http://feeds.test/elsewhere.xml", site + "/feed.atom" }, new DiscoveryService().GetAllFeeds(site).Result);
+		Assert.Equal(new[] { site + "/alt.xml", "http://feeds.test/elsewhere.xml", site + "/blog/feed.atom" }, new DiscoveryService().GetAllFeeds(page).Result);
 	}
 
 	[Fact]
@@ -86,6 +90,7 @@ public class RuleTests
 		Assert.True(Hidden(new Filter { FilterQuery = "rust, compiler", And = true }));
 		Assert.False(Hidden(new Filter { FilterQuery = "compiler", IgnoreContent = true }));
 		Assert.False(Hidden(new Filter { FilterQuery = "^rust", UseRegex = true }));
+		Assert.Null(new Filter { FilterQuery = "^Rust", UseRegex = true }.ApplyTo(new ItemData { Title = "Rust", Content = null }));
 		Assert.True(Hidden(new Filter { FilterQuery = "java", Not = true }));
 		Assert.Equal(Colors.Blue, new Filter { FilterQuery = "rust", UseColor = true, Color = Colors.Blue }.ApplyTo(item).HighlightColor);
 		Assert.Null(new Filter { FilterQuery = "java", UseColor = true, Color = Colors.Blue }.ApplyTo(item).HighlightColor);
